@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Reflection;
 using XenIfaceLib;
 
@@ -61,6 +63,23 @@ namespace XenTools.Tests
             {
                 Console.SetOut(console);
             }
+        }
+
+        /// <summary>Runs the host's stand-in command, stubs/host, on this store.</summary>
+        public void Host(params string[] args)
+        {
+            var start = new ProcessStartInfo("sh", "\"" + Path.Combine(Out, "../stubs/host") + "\" \"" + string.Join("\" \"", args) + "\"")
+                        { UseShellExecute = false };
+            using (var host = Process.Start(start))
+                host.WaitForExit();
+        }
+
+        /// <summary>Waits up to ten seconds for the condition.</summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
+            return condition();
         }
 
         public static readonly string Out = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../out"));
