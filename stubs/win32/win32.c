@@ -4,7 +4,8 @@
  * not part of the product. Mono loads it through the dllmap in each assembly's .config.
  *
  * The xenstore it serves is a folder tree under $XENIFACE_STORE: a node is a folder, its value the file
- * ".value" inside it, so every process on the machine sees the same store. Files at the store's root hold
+ * ".value" inside it, so every process on the machine sees the same store. Nodes are made and removed by
+ * renaming whole folders, so that no process sees half a node. Files at the store's root hold
  * what the host or Windows would: ".absent" (the device is gone), ".suspend-count", ".host-clock" and
  * ".guest-clock" (seconds since 1970), ".console" (the console session's id), ".log" (the device's log),
  * and ".control", lines "<control> <event type> <session>" that the library hands to the registered service
@@ -86,14 +87,42 @@ static char *read_file(const char *path, long *length)
 
 static void write_file(const char *path, const char *data, size_t length)
 {
-    char tmp[PATH_MAX + 32];
-    snprintf(tmp, sizeof tmp, "%s.%d.tmp", path, (int)getpid());
-    FILE *f = fopen(tmp, "wb");
+    char tmp[PATH_MAX], name[64];
+    snprintf(name, sizeof name, ".tmp.%d.%lx", (int)getpid(), (unsigned long)pthread_self());
+    FILE *f = fopen(root(tmp, name), "wb");
     if (!f)
         return;
     fwrite(data, 1, length, f);
     fclose(f);
-    rename(tmp, path);
+    if (rename(tmp, path) != 0)
+        unlink(tmp);
+}
+
+/* Gives a node its value. A new node (and each missing parent, with an empty value) is made whole under a
+ * temporary name and renamed into place, so that a reader never sees a node without its value. */
+static void put(const char *dir, const char *data, size_t length)
+{
+    char parent[PATH_MAX], tmp[PATH_MAX], value[PATH_MAX + 8], name[64];
+    struct stat st;
+    snprintf(parent, sizeof parent, "%s", dir);
+    *strrchr(parent, '/') = 0;
+    if (stat(parent, &st) != 0)
+        put(parent, "", 0);
+    snprintf(name, sizeof name, ".node.%d.%lx", (int)getpid(), (unsigned long)pthread_self());
+    mkdir(root(tmp, name), 0755);
+    snprintf(value, sizeof value, "%s/.value", tmp);
+    FILE *f = fopen(value, "wb");
+    if (!f)
+        return;
+    fwrite(data, 1, length, f);
+    fclose(f);
+    if (rename(tmp, dir) != 0)
+    {
+        snprintf(parent, sizeof parent, "%s/.value", dir);
+        rename(value, parent);
+        unlink(value);
+        rmdir(tmp);
+    }
 }
 
 static long read_number(const char *name, long fallback)
@@ -104,15 +133,6 @@ static long read_number(const char *name, long fallback)
     long value = data ? atol(data) : fallback;
     free(data);
     return value;
-}
-
-static void make_dirs(const char *dir)
-{
-    char path[PATH_MAX];
-    snprintf(path, sizeof path, "%s", dir);
-    for (char *p = path + 1; *p; p++)
-        if (*p == '/') { *p = 0; mkdir(path, 0755); *p = '/'; }
-    mkdir(path, 0755);
 }
 
 static void remove_tree(const char *dir)
@@ -131,13 +151,18 @@ static void remove_tree(const char *dir)
     rmdir(dir);
 }
 
-/* A hash of a node's value and everything below it, the same whatever order the folder lists in. */
+/* A hash of a node's value and everything below it, the same whatever order the folder lists in, and
+ * different after any write. */
 static uint64_t signature(const char *dir)
 {
     char path[PATH_MAX];
     long length = 0;
+    struct stat st;
     uint64_t hash = 1469598103934665603ULL;
     snprintf(path, sizeof path, "%s/.value", dir);
+    /* every write replaces the value file, so its inode and time change even when its text does not */
+    if (stat(path, &st) == 0)
+        hash ^= (uint64_t)st.st_ino * 31 + (uint64_t)st.st_mtim.tv_sec * 1000000000ULL + st.st_mtim.tv_nsec;
     char *value = read_file(path, &length);
     for (long i = 0; value && i < length; i++)
         hash = (hash ^ (uint8_t)value[i]) * 1099511628211ULL;
@@ -325,22 +350,24 @@ static BOOL store_ioctl(DWORD function, const char *in, DWORD in_length, char *o
     struct stat st;
     if (in_length == 0 || in[in_length - 1] != 0 || !node(dir, in))
         return fail(ERROR_INVALID_PARAMETER);
-    int exists = stat(dir, &st) == 0;
     snprintf(file, sizeof file, "%s/.value", dir);
+    int exists = stat(file, &st) == 0;
     if (function == 0x801)
     {
         size_t length = strlen(in) + 1;
         if (length >= in_length)
             return fail(ERROR_INVALID_PARAMETER);
-        make_dirs(dir);
-        write_file(file, in + length, strlen(in + length));
+        put(dir, in + length, strlen(in + length));
         return 1;
     }
     if (!exists)
         return fail(ERROR_FILE_NOT_FOUND);
     if (function == 0x803)
     {
-        remove_tree(dir);
+        char gone[PATH_MAX], name[64];
+        snprintf(name, sizeof name, ".gone.%d.%lx", (int)getpid(), (unsigned long)pthread_self());
+        if (rename(dir, root(gone, name)) == 0)
+            remove_tree(gone);
         return 1;
     }
     if (function == 0x800)
@@ -476,4 +503,111 @@ void *RegisterServiceCtrlHandlerExA(const char *name, HandlerEx function, void *
     handler = function;
     start_polling();
     return &handler;
+}
+
+/* ---- kernel32, netapi32: the guest clock, the computer name and the domain, kept as files in the store ---- */
+
+typedef struct { uint16_t year, month, day_of_week, day, hour, minute, second, milliseconds; } SYSTEMTIME;
+
+static void write_root(const char *name, const char *value)
+{
+    char path[PATH_MAX];
+    write_file(root(path, name), value, strlen(value));
+}
+
+BOOL SetSystemTime(const SYSTEMTIME *time)
+{
+    struct tm tm = { .tm_year = time->year - 1900, .tm_mon = time->month - 1, .tm_mday = time->day,
+                     .tm_hour = time->hour, .tm_min = time->minute, .tm_sec = time->second };
+    char seconds[32];
+    snprintf(seconds, sizeof seconds, "%lld", (long long)timegm(&tm));
+    write_root(".guest-clock", seconds);
+    return 1;
+}
+
+BOOL GetComputerNameExA(int format, char *name, DWORD *size)
+{
+    char path[PATH_MAX];
+    long length = 0;
+    char *stored = read_file(root(path, ".computer-name"), &length);
+    if (!stored)
+    {
+        stored = calloc(1, 256);
+        gethostname(stored, 255);
+        length = strlen(stored);
+    }
+    BOOL ok = *size > (DWORD)length;
+    if (ok)
+        memcpy(name, stored, length + 1);
+    *size = length + !ok;
+    free(stored);
+    return ok ? 1 : fail(ERROR_INSUFFICIENT_BUFFER);
+}
+
+BOOL SetComputerNameExA(int format, const char *name)
+{
+    if (!name || !*name || strlen(name) > 63)
+        return fail(ERROR_INVALID_PARAMETER);
+    write_root(".computer-name", name);
+    return 1;
+}
+
+static void narrow(char *out, const uint16_t *wide)
+{
+    int i = 0;
+    while (wide && wide[i] && i < 255) { out[i] = (char)wide[i]; i++; }
+    out[i] = 0;
+}
+
+DWORD NetJoinDomain(const uint16_t *server, const uint16_t *domain, const uint16_t *ou, const uint16_t *account, const uint16_t *password, DWORD options)
+{
+    char name[256];
+    if (!domain || !account || !password)
+        return ERROR_INVALID_PARAMETER;
+    narrow(name, domain);
+    write_root(".domain", name);
+    return 0;
+}
+
+DWORD NetUnjoinDomain(const uint16_t *server, const uint16_t *account, const uint16_t *password, DWORD options)
+{
+    char path[PATH_MAX];
+    return unlink(root(path, ".domain")) == 0 ? 0 : 2692; /* NERR_SetupNotJoined */
+}
+
+/* ---- kernel32, wtsapi32, advapi32: the console session and a process in it ---- */
+
+DWORD WTSGetActiveConsoleSessionId(void)
+{
+    return (DWORD)read_number(".console", 0xFFFFFFFF);
+}
+
+BOOL WTSQueryUserToken(DWORD session, void **token)
+{
+    if (session != WTSGetActiveConsoleSessionId())
+        return fail(ERROR_FILE_NOT_FOUND);
+    *token = strdup("token");
+    return 1;
+}
+
+/* Starts the program as an ordinary process of this machine, a managed .exe under mono. */
+BOOL CreateProcessAsUserA(void *token, const char *application, const char *command_line, void *process_attributes,
+                          void *thread_attributes, BOOL inherit, DWORD flags, void *environment, const char *directory,
+                          void *startup, struct { void *process, *thread; DWORD process_id, thread_id; } *information)
+{
+    char command[8192];
+    snprintf(command, sizeof command, "exec mono %s", command_line);
+    pid_t pid = fork();
+    if (pid == 0)
+    {
+        setsid();
+        execl("/bin/sh", "sh", "-c", command, (char *)NULL);
+        _exit(127);
+    }
+    if (pid < 0)
+        return fail(ERROR_INVALID_PARAMETER);
+    information->process = strdup("process");
+    information->thread = strdup("thread");
+    information->process_id = information->thread_id = (DWORD)pid;
+    return 1;
 }

@@ -1,20 +1,26 @@
+using System;
 using Microsoft.Win32;
 using Xunit;
 using XenGuestLib;
 
 namespace XenTools.Tests
 {
-    /// <summary>The agent's core joined as XenService joins it: a listed device bound to XenStore, features added and advertised.</summary>
-    public class AgentCoreTests : Store
+    /// <summary>The agent's classes joined as XenService joins them: a listed device bound to XenStore, features added and advertised.</summary>
+    public class AgentStore : Store
     {
-        readonly XenGuestLib.XenStore xenstore = new XenGuestLib.XenStore();
+        protected readonly XenGuestLib.XenStore xenstore = new XenGuestLib.XenStore();
 
-        public AgentCoreTests()
+        public AgentStore()
         {
+            Environment.SetEnvironmentVariable("TMPDIR", Root);
             xenstore.StartThread();
             xenstore.Device = Device;
-            Feature.Add(new FeaturePing(xenstore));
-            Feature.Add(new FeatureGC(xenstore));
+        }
+
+        protected void Advertise(params Func<XenGuestLib.XenStore, Feature>[] features)
+        {
+            foreach (var feature in features)
+                Feature.Add(feature(xenstore));
             Feature.Advertise();
         }
 
@@ -22,7 +28,18 @@ namespace XenTools.Tests
         {
             Feature.CleanupAll();
             xenstore.StopThread();
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\GalviTo", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro", false);
             base.Dispose();
+        }
+    }
+
+    public class AgentCoreTests : AgentStore
+    {
+        public AgentCoreTests()
+        {
+            Advertise(x => new FeaturePing(x), x => new FeatureGC(x));
         }
 
         [Fact]

@@ -26,7 +26,8 @@ namespace XenTools.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services", false);
         }
 
-        static void Set(string key, string name, object value)
+        /// <summary>Sets a value and closes the key, which makes Mono save it for other processes.</summary>
+        internal static void Set(string key, string name, object value)
         {
             using (var k = Registry.LocalMachine.CreateSubKey(key))
                 k.SetValue(name, value);
