@@ -12,7 +12,6 @@ namespace XenTools.Tests
 
         public AgentStore()
         {
-            Environment.SetEnvironmentVariable("TMPDIR", Root);
             xenstore.StartThread();
             xenstore.Device = Device;
         }

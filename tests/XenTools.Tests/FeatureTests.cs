@@ -134,7 +134,7 @@ namespace XenTools.Tests
         {
             TrayTests.Set(@"Software\GalviTo\XenTools", "InstallDir", Out);
             Assert.Equal("Succeeded", Request("control/sysprep", "sysprep", "unattend", "/tmp/unattend.xml"));
-            Assert.Equal(@"/generalize /oobe /shutdown /quiet /unattend:/tmp/unattend.xml", File.ReadAllText(Path.Combine(Root, "sysprep.log")).Trim());
+            Assert.Equal(@"/generalize /oobe /shutdown /quiet /unattend:/tmp/unattend.xml", File.ReadAllLines("/tmp/sysprep.log").Last());
 
             Assert.Equal("Succeeded", Request("control/bugtool", "run"));
             Assert.EndsWith("Diagnostics/xtbugtool.ps1", this["control/bugtool/output"]);
@@ -187,7 +187,7 @@ namespace XenTools.Tests
             Advertise(x => new FeatureStaticIpVif(x), x => new FeatureStaticIpSriov(x));
             Assert.Equal("1", this["control/feature-static-ip-setting"]);
             const string Vif = "device/vif/0/static-ip-setting/", Vf = "device/net-sriov-vf/0/static-ip-setting/";
-            string log = Path.Combine(Root, "netsh.log");
+            const string log = "/tmp/netsh.log";
             Func<string, string, bool> applied = (setting, enabled) => Eventually(() => this[setting + enabled] == null && this[setting + "error-code"] != null);
 
             Host("write", Vif + "mac", Mac);

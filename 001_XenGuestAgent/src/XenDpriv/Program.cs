@@ -34,7 +34,7 @@ namespace XenDpriv
                 watch.Tick += (sender, e) =>
                 {
                     string text = Clipboard.ContainsText() ? Clipboard.GetText() : null;
-                    if (text == null || text == last)
+                    if (string.IsNullOrEmpty(text) || text == last)
                         return;
                     last = text;
                     writer.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(text)));
