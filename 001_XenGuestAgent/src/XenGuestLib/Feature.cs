@@ -172,6 +172,12 @@ namespace XenGuestLib
             return xenstore.Read(folder + "/" + name);
         }
 
+        protected static void Expect(string action, string expected)
+        {
+            if (action != expected)
+                throw new InvalidOperationException("unknown action " + action);
+        }
+
         /// <summary>The input, or an error that names it when it is absent or empty.</summary>
         protected string Required(string name)
         {

@@ -60,8 +60,7 @@ namespace XenGuestLib
 
         protected override string Act(string action)
         {
-            if (action != "set")
-                throw new Exception("unknown action " + action);
+            Expect(action, "set");
             string name = Required("name");
             var current = new StringBuilder(256);
             int size = current.Capacity;
@@ -174,8 +173,7 @@ namespace XenGuestLib
 
         protected override string Act(string action)
         {
-            if (action != "sysprep")
-                throw new Exception("unknown action " + action);
+            Expect(action, "sysprep");
             string unattend = Input("unattend");
             string output, error;
             Tools.Succeed(Tools.Run("sysprep.exe", "/generalize /oobe /shutdown /quiet" + (unattend != null ? " /unattend:" + unattend : ""),
@@ -193,8 +191,7 @@ namespace XenGuestLib
 
         protected override string Act(string action)
         {
-            if (action != "run")
-                throw new Exception("unknown action " + action);
+            Expect(action, "run");
             string script = Path.Combine(Tools.InstallDir, XenVersions.BugtoolScript), output, error;
             int code = Tools.Run("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -File \"" + script + "\"", out output, out error);
             xenstore.Write(folder + "/output", output.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l != "") ?? "");
@@ -211,8 +208,7 @@ namespace XenGuestLib
 
         protected override string Act(string action)
         {
-            if (action != "check")
-                throw new Exception("unknown action " + action);
+            Expect(action, "check");
             if (Tools.Value(XenVersions.XenToolsTrayRegKey, "DisableCheckForUpdates") == "1")
                 throw new Exception("check for updates is disabled");
             string output, error;
