@@ -190,8 +190,18 @@ static uint64_t signature(const char *dir)
 typedef DWORD (*HandlerEx)(DWORD control, DWORD type, void *data, void *context);
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static struct { char dir[PATH_MAX]; void *event; uint64_t signature; int used; } watches[MAX_WATCHES];
-static void *suspend_events[MAX_WATCHES];
+static struct { char dir[PATH_MAX]; void *event; uint64_t signature; int used; void *owner; } watches[MAX_WATCHES];
+static void *suspend_events[MAX_WATCHES], *suspend_owners[MAX_WATCHES];
+static intptr_t last_handle = 0x1000;
+
+/* Handles are numbers never used twice, so a stale handle never names another's registrations. */
+static void *new_handle(void)
+{
+    pthread_mutex_lock(&lock);
+    void *handle = (void *)++last_handle;
+    pthread_mutex_unlock(&lock);
+    return handle;
+}
 static long suspend_count;
 static HandlerEx handler;
 static void *handler_context;
@@ -339,10 +349,23 @@ void *CreateFileA(const char *path, DWORD access, DWORD share, void *security, D
 {
     if (strcmp(path, DEVICE_PATH) != 0 || !present())
         return (errno = ERROR_FILE_NOT_FOUND), INVALID_HANDLE;
-    return strdup(path);
+    return new_handle();
 }
 
-BOOL CloseHandle(void *handle) { free(handle); return 1; }
+/* As the driver does when a handle closes, drops the watches and suspend registrations made through it. */
+BOOL CloseHandle(void *handle)
+{
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_WATCHES; i++)
+    {
+        if (watches[i].owner == handle)
+            watches[i].used = 0, watches[i].owner = NULL;
+        if (suspend_owners[i] == handle)
+            suspend_events[i] = suspend_owners[i] = NULL;
+    }
+    pthread_mutex_unlock(&lock);
+    return 1;
+}
 
 static BOOL store_ioctl(DWORD function, const char *in, DWORD in_length, char *out, DWORD out_length, DWORD *returned)
 {
@@ -423,6 +446,7 @@ BOOL DeviceIoControl(void *device, DWORD code, char *in, DWORD in_length, char *
             if (!watches[i].used && node(watches[i].dir, pointer(in, 0)))
             {
                 watches[i].used = 1;
+                watches[i].owner = device;
                 watches[i].event = pointer(in, 2 * sizeof(void *));
                 watches[i].signature = (uint64_t)-1;
                 intptr_t context = i + 1;
@@ -436,9 +460,10 @@ BOOL DeviceIoControl(void *device, DWORD code, char *in, DWORD in_length, char *
         if (in_length >= sizeof(void *))
         {
             intptr_t context = (intptr_t)pointer(in, 0);
-            if ((ok = context > 0 && context <= MAX_WATCHES))
+            if ((ok = context > 0 && context <= MAX_WATCHES && (function == 0x806 ? watches[context - 1].owner : suspend_owners[context - 1]) == device))
             {
-                if (function == 0x806) watches[context - 1].used = 0; else suspend_events[context - 1] = NULL;
+                if (function == 0x806) watches[context - 1].used = 0, watches[context - 1].owner = NULL;
+                else suspend_events[context - 1] = suspend_owners[context - 1] = NULL;
             }
         }
         break;
@@ -455,6 +480,7 @@ BOOL DeviceIoControl(void *device, DWORD code, char *in, DWORD in_length, char *
             if (!suspend_events[i])
             {
                 suspend_events[i] = pointer(in, 0);
+                suspend_owners[i] = device;
                 suspend_count = read_number(".suspend-count", 0);
                 intptr_t context = i + 1;
                 memcpy(out, &context, sizeof context);
@@ -586,14 +612,16 @@ BOOL WTSQueryUserToken(DWORD session, void **token)
 {
     if (session != WTSGetActiveConsoleSessionId())
         return fail(ERROR_FILE_NOT_FOUND);
-    *token = strdup("token");
+    *token = new_handle();
     return 1;
 }
+
+typedef struct { void *process, *thread; DWORD process_id, thread_id; } PROCESS_INFORMATION;
 
 /* Starts the program as an ordinary process of this machine, a managed .exe under mono. */
 BOOL CreateProcessAsUserA(void *token, const char *application, const char *command_line, void *process_attributes,
                           void *thread_attributes, BOOL inherit, DWORD flags, void *environment, const char *directory,
-                          void *startup, struct { void *process, *thread; DWORD process_id, thread_id; } *information)
+                          void *startup, PROCESS_INFORMATION *information)
 {
     char command[8192];
     snprintf(command, sizeof command, "exec mono %s", command_line);
@@ -606,8 +634,8 @@ BOOL CreateProcessAsUserA(void *token, const char *application, const char *comm
     }
     if (pid < 0)
         return fail(ERROR_INVALID_PARAMETER);
-    information->process = strdup("process");
-    information->thread = strdup("thread");
+    information->process = new_handle();
+    information->thread = new_handle();
     information->process_id = information->thread_id = (DWORD)pid;
     return 1;
 }

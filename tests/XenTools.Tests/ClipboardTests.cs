@@ -48,7 +48,7 @@ namespace XenTools.Tests
 
         void LogOn(bool helper = true)
         {
-            Host("logon", "1");
+            File.WriteAllText(Path.Combine(Root, ".console"), "1");   // the console session, as "host logon 1" sets it
             clipboard.HandleSessionChange(SessionChangeReason.SessionLogon, 1);
             Assert.Equal(helper, Eventually(() => HelperRunning));
         }

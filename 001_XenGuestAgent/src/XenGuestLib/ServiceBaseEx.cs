@@ -20,7 +20,8 @@ namespace XenGuestLib
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
         static extern IntPtr RegisterServiceCtrlHandlerExA(string serviceName, HandlerEx handler, IntPtr context);
 
-        readonly HandlerEx handler;
+        /// <summary>Rooted for the process's life: a control handler cannot be unregistered.</summary>
+        static HandlerEx handler;
         IntPtr serviceHandle;
 
         /// <summary>Start and stop hint, in milliseconds, reported to the service control manager.</summary>
@@ -30,11 +31,6 @@ namespace XenGuestLib
         public new IntPtr ServiceHandle
         {
             get { return serviceHandle; }
-        }
-
-        public ServiceBaseEx()
-        {
-            handler = Control;
         }
 
         void ReportWaitHint()
@@ -52,6 +48,7 @@ namespace XenGuestLib
         protected override void OnStart(string[] args)
         {
             ReportWaitHint();
+            handler = Control;
             serviceHandle = RegisterServiceCtrlHandlerExA(ServiceName, handler, IntPtr.Zero);
             if (serviceHandle == IntPtr.Zero)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
