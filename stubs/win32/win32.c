@@ -230,7 +230,10 @@ static void *managed_work(void *work)
 
 static void run_managed(void (*work)(void))
 {
+    int (*shutting_down)(void) = dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
     pthread_t thread;
+    if (shutting_down && shutting_down())
+        return;
     if (pthread_create(&thread, NULL, managed_work, (void *)work) == 0)
         pthread_join(thread, NULL);
 }

@@ -47,7 +47,14 @@ namespace XenDpriv
                     while ((line = reader.ReadLine()) != null)
                     {
                         string text = Encoding.UTF8.GetString(Convert.FromBase64String(line));
-                        ui.BeginInvoke(new Action(() => Clipboard.SetText(last = text)));
+                        // Text alone, not converted to other formats: once Mono's X11 clipboard has offered
+                        // its serialized formats, it cannot read other programs' text any more.
+                        ui.BeginInvoke(new Action(() =>
+                        {
+                            var data = new DataObject();
+                            data.SetData(DataFormats.Text, false, last = text);
+                            Clipboard.SetDataObject(data);
+                        }));
                     }
                     ui.BeginInvoke(new Action(Application.Exit));
                 }) { IsBackground = true }.Start();
