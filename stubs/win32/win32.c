@@ -470,14 +470,6 @@ BOOL DeviceIoControl(void *device, DWORD code, char *in, DWORD in_length, char *
             }
         }
         break;
-    case 0x830:
-        if ((ok = out_length >= 4))
-        {
-            uint32_t count = (uint32_t)read_number(".suspend-count", 0);
-            memcpy(out, &count, 4);
-            *returned = 4;
-        }
-        break;
     case 0x831:
         for (int i = 0; i < MAX_WATCHES && !ok && in_length >= sizeof(void *) && out_length >= sizeof(void *); i++)
             if (!suspend_events[i])

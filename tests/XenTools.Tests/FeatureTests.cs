@@ -56,6 +56,7 @@ namespace XenTools.Tests
         {
             Advertise(x => new FeatureUpdateTime(x));
             Host("clock", "2030-01-02 03:04:05");
+            Feature.Advertise();   // what XenService.OnResumed does, then OnResumeAll
             Feature.OnResumeAll();
             Assert.Equal(File.ReadAllText(Path.Combine(Root, ".host-clock")).Trim(), File.ReadAllText(Path.Combine(Root, ".guest-clock")));
         }

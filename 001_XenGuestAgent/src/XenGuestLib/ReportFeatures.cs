@@ -130,7 +130,9 @@ namespace XenGuestLib
         }
     }
 
-    /// <summary>On advertise and resume, sets the guest's clock to the host's.</summary>
+    /// <summary>
+    /// On advertise, and so on resume (the service advertises again then), sets the guest's clock to the host's.
+    /// </summary>
     public class FeatureUpdateTime : Feature
     {
         public FeatureUpdateTime(XenStore xenstore) : base(xenstore)
@@ -139,13 +141,8 @@ namespace XenGuestLib
 
         protected override bool Refresh(bool force)
         {
-            if (force)
-                OnResume();
-            return false;
-        }
-
-        protected override void OnResume()
-        {
+            if (!force)
+                return false;
             DateTime now = xenstore.Device.GetTime();
             var time = new Native.SYSTEMTIME
             {
@@ -154,6 +151,7 @@ namespace XenGuestLib
             };
             if (!Native.SetSystemTime(ref time))
                 throw new System.ComponentModel.Win32Exception();
+            return false;
         }
     }
 }

@@ -116,13 +116,6 @@ namespace XenIfaceLib
             Ioctl(0x806, Pointer(context), null);
         }
 
-        public uint SuspendCount()
-        {
-            byte[] output = new byte[4];
-            Ioctl(0x830, null, output);
-            return BitConverter.ToUInt32(output, 0);
-        }
-
         /// <summary>
         /// Sets the event after each resume; returns the context that SuspendDeregister takes.
         /// </summary>
