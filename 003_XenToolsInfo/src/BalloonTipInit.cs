@@ -469,8 +469,9 @@ namespace XenToolsInfo
 
         protected virtual void Dispose(bool disposing)
         {
-            // A second call does nothing, so OnExit followed by any later Dispose is harmless.
-            if (disposed) { return; }
+            // A second call does nothing, so OnExit followed by any later Dispose, even one from
+            // another thread while the first is still running, is harmless.
+            lock (uiSync) { if (disposed) { return; } disposed = true; }
             if (disposing)
             {
                 if (monitor != null)
@@ -498,7 +499,6 @@ namespace XenToolsInfo
                     uiSync.Dispose();
                 }
             }
-            disposed = true;
         }
 
         ~BalloonTipInit()
