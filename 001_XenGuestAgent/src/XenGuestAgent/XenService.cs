@@ -67,8 +67,8 @@ namespace XenGuestAgent
         }
 
         /// <summary>
-        /// Can stay null if creating the listener failed, and then the device handlers throw inside
-        /// their own try blocks.
+        /// Can stay null if creating the listener failed; the device handlers then bind the device
+        /// to xenstore alone.
         /// </summary>
         private readonly TimeDateTraceListener logger;
         readonly Refresher refresher = new Refresher();
@@ -254,7 +254,8 @@ namespace XenGuestAgent
                     return;
 
                 // Sharing the device with the logger also copies trace lines to it.
-                logger.Device = device;
+                if (logger != null)
+                    logger.Device = device;
                 xenstore.Device = device;
 
                 Feature.Advertise();
@@ -284,7 +285,8 @@ namespace XenGuestAgent
                 refresher.Stop();
                 Feature.Unadvertise();
 
-                logger.Device = null;
+                if (logger != null)
+                    logger.Device = null;
                 xenstore.Device = null;
             } catch (Exception e)
             {
