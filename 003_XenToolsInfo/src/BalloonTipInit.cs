@@ -185,9 +185,10 @@ namespace XenToolsInfo
                 if (TraceLevel.Error) Trace.WriteLine("checkForUpdate MenuItem is null.");
                 return;
             }
-            // This re-reads the admin flag each time the monitor reports a change. A value of "1"
-            // disables the item, and any other value enables it.
-            checkForUpdate.Enabled = !DisableCheckForUpdates();
+            // This re-reads the admin flag each time the monitor reports a change. A value of "1",
+            // like a PVS read-only or XD non-persistent machine, disables the item, and any other
+            // value enables it.
+            checkForUpdate.Enabled = !(IsNonPersistentXD() || DisableCheckForUpdates());
         }
 
         //XenTools tray icon
@@ -342,6 +343,7 @@ namespace XenToolsInfo
             form.AcceptButton = okButton;
 
             form.ShowDialog();
+            form.Dispose();
         }
 
         private static void CustomMsgBox(string MsgBody)  
@@ -448,6 +450,7 @@ namespace XenToolsInfo
             {
                 // The guard is reset even when starting or waiting on the updater throws.
                 isUpdateMsgOpen = false;
+                p.Dispose();
             }
         }
 

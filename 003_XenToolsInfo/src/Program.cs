@@ -11,7 +11,6 @@ namespace XenToolsInfo
     {
         static BalloonTipInit balloonTipInit;
 
-        [STAThread]
         static void InitializeLogging()
         {
             try
@@ -95,6 +94,7 @@ namespace XenToolsInfo
             TrayLastNotifyDelete();
         }
 
+        [STAThread]
         public static void Main(string[] args)
         {
             Mutex mutex = null;

@@ -107,8 +107,12 @@ namespace XenToolsInfo
 
         public void StartMonitoring()
         {
-            // Clears a terminate signal left from an earlier stop; otherwise a restarted thread
-            // would exit at once.
+            // Creates again the events that an earlier stop disposed, and clears a terminate
+            // signal left from it; otherwise a restarted thread would exit at once.
+            ThreadEvents.eventNotifyBaseReg ??= new EventWaitHandle(false, EventResetMode.AutoReset);
+            ThreadEvents.eventNotifyServicesReg ??= new EventWaitHandle(false, EventResetMode.AutoReset);
+            ThreadEvents.eventNotifyServicesMonitorReg ??= new EventWaitHandle(false, EventResetMode.AutoReset);
+            ThreadEvents.eventTerminate ??= new EventWaitHandle(false, EventResetMode.ManualReset);
             ThreadEvents.eventTerminate.Reset();
             stopRequested = false;
             if (registryThread == null || !registryThread.IsAlive)
@@ -124,10 +128,12 @@ namespace XenToolsInfo
             {
                 stopRequested = true;
                 ThreadEvents.eventTerminate.Set();
-                registryThread.Join(Constants.ThreadJoin);
+                // A thread still running after the join disposes the events itself on its way out.
+                if (!registryThread.Join(Constants.ThreadJoin))
+                    return;
             }
-            // The static events are disposed and set to null here, so a later StartMonitoring gets
-            // null wait handles and EventNotifyHandle fails.
+            // The static events are disposed and set to null here; StartMonitoring creates them
+            // again.
             DisposeThreadEvents();
             registryThread = null;
 

@@ -40,8 +40,9 @@ namespace XenTools.Tests
         }
 
         /// <summary>
-        /// A tray's Dispose disposes the monitor's static events for the whole process, as the program
-        /// needs only one tray; each test's tray therefore lives in an AppDomain of its own.
+        /// The monitor's events are static, one set for the whole process, and a stopped monitor's thread
+        /// disposes them when it ends, as the program needs only one tray; each test's tray therefore
+        /// lives in an AppDomain of its own.
         /// </summary>
         static void InDomain(CrossAppDomainDelegate test)
         {
@@ -89,6 +90,14 @@ namespace XenTools.Tests
                     Assert.Equal(new[] { "About...", "Check for Updates...", "-", "Exit" },
                                  Field<ContextMenu>(tray, "trayMenu").MenuItems.Cast<MenuItem>().Select(m => m.Text));
                     Assert.NotNull(Field<NotifyIcon>(tray, "trayIcon").Icon);
+
+                    // The monitor starts again once its thread has stopped and disposed the events.
+                    var monitor = Field<RegistryMonitor>(tray, "monitor");
+                    var thread = Field<System.Threading.Thread>(monitor, "registryThread");
+                    monitor.StopMonitoring();
+                    Assert.True(thread.Join(15000));
+                    monitor.StartMonitoring();
+                    Assert.True(Field<System.Threading.Thread>(monitor, "registryThread").IsAlive);
                 }
             });
         }
