@@ -61,7 +61,7 @@ namespace XenToolsInfo
             // marshalled to the UI thread.
             if (!uiSync.IsHandleCreated)
             {
-                var handle = uiSync.Handle;
+                _ = uiSync.Handle;
             }
             // start monitor for balloon tips and update notification
             monitor.StartMonitoring();

@@ -393,8 +393,7 @@ namespace XenToolsInfo
                         }
                         if (driverKey.GetValue("DisplayName") is string DisplayName)
                         {
-                            DisplayName = ExtractDisplayName(DisplayName);
-                            return DisplayName;
+                            return ExtractDisplayName(DisplayName);
                         }
 
                     }

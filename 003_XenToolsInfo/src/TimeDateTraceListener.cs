@@ -17,7 +17,7 @@ namespace XenToolsInfo
             this.AutoFlush = true;
             // Caps each file at 1 MiB (1024 * 1024 bytes); writes past that make base.WriteLine
             // throw, and the overrides below ignore the error.
-            this.MaxFileSize = (long)1024 * 1024;
+            this.MaxFileSize = 1024 * 1024;
             // Daily scheduling adds the date to BaseFileName, giving one log file per day.
             this.LogFileCreationSchedule = Microsoft.VisualBasic.Logging.LogFileCreationScheduleOption.Daily;
             this.Location = Microsoft.VisualBasic.Logging.LogFileLocation.Custom;

@@ -28,7 +28,7 @@ namespace XenDpriv
                 writer.WriteLine(args[1]);
                 var ui = new Control();
                 ui.CreateControl();
-                IntPtr handle = ui.Handle;
+                _ = ui.Handle;
                 last = Clipboard.ContainsText() ? Clipboard.GetText() : null;
                 var watch = new System.Windows.Forms.Timer { Interval = 500 };
                 watch.Tick += (sender, e) =>
